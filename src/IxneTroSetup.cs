@@ -111,7 +111,7 @@ internal static class InstallEngine
                     var staged = Path.Combine(stage, relative);
                     // The user's app\config.js always replaces the packaged one. Other old files
                     // are kept only when the new package has no file at that path.
-                    if (relative.Equals(@"app\config.js", StringComparison.OrdinalIgnoreCase) || !File.Exists(staged))
+                    if (relative.Equals(Path.Combine("app", "config.js"), StringComparison.OrdinalIgnoreCase) || !File.Exists(staged))
                     {
                         Directory.CreateDirectory(Path.GetDirectoryName(staged));
                         File.Copy(oldFile, staged, true);
