@@ -63,7 +63,7 @@ public class SetupTests
         Assert.Equal(1, Run("--test-install", dir));
         Assert.Contains("não é uma instalação do IxneTro", File.ReadAllText(dir + ".error.txt"));
         Assert.Equal(new[] { "notes.txt" }, Relative(dir));
-        Assert.Single(Directory.GetFileSystemEntries(Path.GetDirectoryName(dir), "IxneTro*"), dir);
+        Assert.Equal(new[] { dir, dir + ".error.txt" }, Directory.GetFileSystemEntries(Path.GetDirectoryName(dir)).OrderBy(f => f));
     }
 
     [Fact]
