@@ -97,7 +97,7 @@ internal static class InstallEngine
             // The list names itself, and its paths are relative to the install root. Files carried
             // over from the old install are added after this is written, so they are not listed.
             manifest.Add(".installed-files.txt");
-            File.WriteAllLines(Path.Combine(stage, ".installed-files.txt"), manifest.ToArray());
+            File.WriteAllLines(Path.Combine(stage, ".installed-files.txt"), manifest);
 
             if (Directory.Exists(target))
             {
